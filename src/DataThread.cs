@@ -225,6 +225,10 @@ namespace ToDataDll
                     }
                 }
 
+                // libgdiplus loses a flip on a bitmap a Graphics drew on, so a clone is flipped.
+                grS.Dispose();
+                using (Bitmap drawn = TargetImageS) TargetImageS = (Bitmap)drawn.Clone();
+
                 // Even layer numbers turn the image by 180 degrees, adding an X flip unless
                 // mirroring. Odd layers flip only when mirroring. Each branch also picks which
                 // stored row range to scan.
