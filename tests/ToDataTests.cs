@@ -142,7 +142,7 @@ namespace ToDataDll.Tests
             // Edge pixels are filled on both sides, so a 10 mm square is 10 * 20 + 1 pixels wide.
             int left = XOffset - 5 * Scale;
             string full = HoleRow(FullWidth, left, 10 * Scale + 1, 4 * Scale + 1);
-            string small = HoleRow(FullWidth / 10, left / 10, Scale + 1, 4 * Scale / 10 + 1);
+            string small = HoleRow(FullWidth / 10, left / 10, 10 * Scale / 10 + 1, 4 * Scale / 10 + 1);
             foreach (Block b in blocks)
             {
                 // Drawn row YOffset is written as row YOffset + 1; an even layer is turned upside
@@ -219,7 +219,7 @@ namespace ToDataDll.Tests
 
             // Odd row r holds drawn row r - 1; even row r holds drawn row Ylength - r. Both
             // sections hold the rows between the Y extents.
-            int compared = 0;
+            int asymmetric = 0;
             for (int row = YOffset - 5 * Scale + 1; row < YOffset + 5 * Scale; row++)
             {
                 string odd = Row(plain[0].Full, row);
@@ -227,9 +227,9 @@ namespace ToDataDll.Tests
                 Assert.Equal(Mirrored(odd), Row(mirror[0].Full, row));
                 Assert.Equal(odd, Row(plain[1].Full, turned));
                 Assert.Equal(Mirrored(odd), Row(mirror[1].Full, turned));
-                if (odd != Mirrored(odd)) compared++;
+                if (odd != Mirrored(odd)) asymmetric++;
             }
-            Assert.Equal(10 * Scale - 1, compared);
+            Assert.Equal(10 * Scale - 1, asymmetric);
         }
 
         [Fact]
