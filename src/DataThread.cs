@@ -119,13 +119,13 @@ namespace ToDataDll
                         // 반시계 방향으로 진행되는 Polygon
                         if ((X2 - X1) * (Y3 - Y2) - (Y2 - Y1) * (X3 - X2) > 0)// CCW
                         {
-                            BrushS = new SolidBrush(Color.White);
-                            BrushB = new SolidBrush(Color.White);
+                            BrushS.Color = Color.White;
+                            BrushB.Color = Color.White;
                         }
                         else
                         {
-                            BrushS = new SolidBrush(Color.Black);
-                            BrushB = new SolidBrush(Color.Black);
+                            BrushS.Color = Color.Black;
+                            BrushB.Color = Color.Black;
                         }
 
                         // The path is left open. FillPath closes it implicitly from the last point
@@ -135,6 +135,8 @@ namespace ToDataDll
 
                         grS.FillPath(BrushS, path);
                         grB.FillPath(BrushB, path_1_10);                     
+                        path.Dispose();
+                        path_1_10.Dispose();
                     }                                      
                 }
 
@@ -336,9 +338,14 @@ namespace ToDataDll
                 Msg = "303";
             }
 
-            // pens and graphics dispose
+            // pens, brushes, graphics and bitmaps dispose; disposing again does nothing
             ERASER.Dispose();
+            BrushS.Dispose();
+            BrushB.Dispose();
             grS.Dispose();
+            grB.Dispose();
+            TargetImageS.Dispose();
+            TargetImageB.Dispose();
 
             return Msg;
         }

@@ -1,5 +1,6 @@
 using System;
 using System.Data;
+using System.Globalization;
 using System.IO;
 using System.Text;
 using System.Threading.Tasks;
@@ -155,6 +156,8 @@ namespace ToDataDll
         /// <returns></returns>
         private static string ConvertToData(string SrcPath, string DstPath, string FileName, int Ylength, int LayerThick, bool IsMirror)
         {
+            FileStream FSW = null;
+            StreamWriter StreamWriter = null;
             try
             {
                 int ylen = Ylength;
@@ -411,11 +414,11 @@ namespace ToDataDll
                                     // Millimetres are scaled by 20 and rounded half away from
                                     // zero. For example, -12.345 mm gives -246.9, which becomes
                                     // -247.
-                                    xpmin = Math.Round((Convert.ToDecimal(XY) * 20), 0, MidpointRounding.AwayFromZero);
+                                    xpmin = Math.Round((Convert.ToDecimal(XY, CultureInfo.InvariantCulture) * 20), 0, MidpointRounding.AwayFromZero);
                                 }
                                 else
                                 {
-                                    ypmin = Math.Round((Convert.ToDecimal(XY) * 20), 0, MidpointRounding.AwayFromZero);
+                                    ypmin = Math.Round((Convert.ToDecimal(XY, CultureInfo.InvariantCulture) * 20), 0, MidpointRounding.AwayFromZero);
                                 }
                                 XY = "";
                             }
@@ -423,12 +426,12 @@ namespace ToDataDll
                             {
                                 if (split == 0)
                                 {
-                                    xpmax = Math.Round((Convert.ToDecimal(XY) * 20), 0, MidpointRounding.AwayFromZero);
+                                    xpmax = Math.Round((Convert.ToDecimal(XY, CultureInfo.InvariantCulture) * 20), 0, MidpointRounding.AwayFromZero);
                                     split = 1;
                                 }
                                 else
                                 {
-                                    ypmax = Math.Round((Convert.ToDecimal(XY) * 20), 0, MidpointRounding.AwayFromZero);
+                                    ypmax = Math.Round((Convert.ToDecimal(XY, CultureInfo.InvariantCulture) * 20), 0, MidpointRounding.AwayFromZero);
                                     // Moving i past the parsed text means the outer loop resumes
                                     // scanning after the extents.
                                     i = j;
@@ -621,10 +624,9 @@ namespace ToDataDll
                 PrintListB10.Columns.Add("Type", typeof(string));
 
                 string WN = DstPath + "\\" + FileName + ".qdt";
-                // FileMode.Append adds to an existing file of the same name instead of replacing
-                // it.
-                FileStream FSW = new FileStream(WN, FileMode.Append, FileAccess.Write);
-                StreamWriter StreamWriter = new StreamWriter(FSW, Encoding.ASCII);
+                // FileMode.Create replaces an existing file of the same name.
+                FSW = new FileStream(WN, FileMode.Create, FileAccess.Write);
+                StreamWriter = new StreamWriter(FSW, Encoding.ASCII);
                 // The header line is written before any layer. Its second field is thickness in
                 // micrometres from SampleT.
                 StreamWriter.WriteLine("CaltaFen," + SampleT.Rows[0][2].ToString() + ",4000," + ylen + ",2,019,0,FA");
@@ -633,9 +635,9 @@ namespace ToDataDll
                 int FBB = 0;
                 int ContourListIndex = 0;
                 DataThread DT = new DataThread();
-                // The loop variable is overwritten with index while vertices are read. The loop
-                // therefore ends once index passes fs_size - 8. The i++ of the loop header only
-                // advances it by one extra byte.
+                // The loop variable is overwritten with index after each layer's counts and while
+                // vertices are read. The loop therefore ends once index passes fs_size - 8. The i++
+                // of the loop header only advances it by one extra byte.
                 for (int i = index; i < fs_size - 8; i++)
                 {
 
@@ -648,7 +650,7 @@ namespace ToDataDll
                     index = index + 4;
                     // This local hides the Layers property inside the loop. Index 0 is the Z
                     // float, and indexes 1-3 are integer counts: boundaries, first boundary's
-                    // vertices, and gaps.
+                    // vertices, and gaps. A layer with no boundaries has only its boundary count.
                     float[] Layers = new float[4];
                     Layers[0] = DataConvert.ToFloat(FloatByte);
                     for (int j = 1; j < 4; j++)
@@ -662,7 +664,10 @@ namespace ToDataDll
                         float value = DataConvert.ToInt(FloatByte);
                         Layers[j] = value;
                         index = index + 4;
+                        if (Layers[1] == 0)
+                            break;
                     }
+                    i = index;
                     // Layer is counted before the stop check, so a stopped run reports one layer
                     // more than it completed.
                     ToData.Layer++;
@@ -1381,7 +1386,7 @@ namespace ToDataDll
                         Task.WaitAll(TaskData1);
                         // 202 means the layer is written, 303 aborts the run, and any other code
                         // skips that layer silently. When the run aborts, later tasks in the batch
-                        // are left running and the writer is not closed.
+                        // are left running; the writer is closed in finally.
                         if (ReStatus1 == "202")
                             WriteToFile(StreamWriter, ToData.Layer - 9, PrintListS1, PrintListB1);
                         else if (ReStatus1 == "303")
@@ -1506,7 +1511,7 @@ namespace ToDataDll
                     }
                 }
                 //剩餘層數
-                if(ContourList1.Rows.Count > 0)
+                if(ToData.Layer % 10 > 0)
                 {
                     bool IsContList2 = false;
                     bool IsContList3 = false;
@@ -1516,9 +1521,9 @@ namespace ToDataDll
                     bool IsContList7 = false;
                     bool IsContList8 = false;
                     bool IsContList9 = false;
-                    // The first layer number is taken from bucket 1's first row. The other buckets
+                    // The first leftover layer follows the last full batch. The other buckets
                     // are numbered consecutively after it.
-                    int TabMin = int.Parse(ContourList1.Rows[0][0].ToString());
+                    int TabMin = ToData.Layer - ToData.Layer % 10 + 1;
                     Task TaskData1 = new Task(() => { ReStatus1 = DT.ToImageData(SampleT, Contour1, ContourList1, PrintListS1, PrintListB1, TabMin, DstPath, IsMirror); });
                     Task TaskData2 = new Task(() => { ReStatus2 = DT.ToImageData(SampleT, Contour2, ContourList2, PrintListS2, PrintListB2, TabMin+1, DstPath, IsMirror); });
                     Task TaskData3 = new Task(() => { ReStatus3 = DT.ToImageData(SampleT, Contour3, ContourList3, PrintListS3, PrintListB3, TabMin + 2, DstPath, IsMirror); });
@@ -1529,44 +1534,45 @@ namespace ToDataDll
                     Task TaskData8 = new Task(() => { ReStatus8 = DT.ToImageData(SampleT, Contour8, ContourList8, PrintListS8, PrintListB8, TabMin + 7, DstPath, IsMirror); });
                     Task TaskData9 = new Task(() => { ReStatus9 = DT.ToImageData(SampleT, Contour9, ContourList9, PrintListS9, PrintListB9, TabMin + 8, DstPath, IsMirror); });
                     TaskData1.Start();
-                    // Only buckets that received rows get their task started. The matching flag
-                    // ensures that no unstarted task is waited on, which would block forever.
-                    if (ContourList2.Rows.Count > 0)
+                    // Only buckets that received a layer get their task started, even a layer
+                    // with no boundaries. The matching flag ensures that no unstarted task is
+                    // waited on, which would block forever.
+                    if (ToData.Layer % 10 >= 2)
                     {
                         IsContList2 = true;
                         TaskData2.Start();
                     }
-                    if (ContourList3.Rows.Count > 0)
+                    if (ToData.Layer % 10 >= 3)
                     {
                         IsContList3 = true;
                         TaskData3.Start();
                     }
-                    if (ContourList4.Rows.Count > 0)
+                    if (ToData.Layer % 10 >= 4)
                     {
                         IsContList4 = true;
                         TaskData4.Start();
                     }
-                    if (ContourList5.Rows.Count > 0)
+                    if (ToData.Layer % 10 >= 5)
                     {
                         IsContList5 = true;
                         TaskData5.Start();
                     }
-                    if (ContourList6.Rows.Count > 0)
+                    if (ToData.Layer % 10 >= 6)
                     {
                         IsContList6 = true;
                         TaskData6.Start();
                     }
-                    if (ContourList7.Rows.Count > 0)
+                    if (ToData.Layer % 10 >= 7)
                     {
                         IsContList7 = true;
                         TaskData7.Start();
                     }
-                    if (ContourList8.Rows.Count > 0)
+                    if (ToData.Layer % 10 >= 8)
                     {
                         IsContList8 = true;
                         TaskData8.Start();
                     }
-                    if (ContourList9.Rows.Count > 0)
+                    if (ToData.Layer % 10 >= 9)
                     {
                         IsContList9 = true;
                         TaskData9.Start();
@@ -1699,7 +1705,7 @@ namespace ToDataDll
                 StreamWriter.WriteLine("FD");
                 StreamWriter.WriteLine(ContourSize.Rows.Count);
                 // The file is only complete on this path. The stop and 303 paths end without the
-                // FD trailer.
+                // FD trailer; finally closes the writer on every path.
                 StreamWriter.Close();
                 FSW.Close();
                 SW.Stop();
@@ -1711,6 +1717,12 @@ namespace ToDataDll
             {
                 ToData.ConvertStatus = "310";
                 return ToData.ConvertStatus;
+            }
+            finally
+            {
+                // Closing again after the stop or done path does nothing.
+                if (StreamWriter != null) StreamWriter.Close();
+                if (FSW != null) FSW.Close();
             }
         }
 

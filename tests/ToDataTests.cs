@@ -151,6 +151,10 @@ namespace ToDataDll.Tests
                 Assert.Equal(full, Row(b.Full, fullRow));
                 Assert.Equal(small, Row(b.Small, YOffset / 10 + 1));
             }
+
+            // Converting again to the same name replaces the file instead of adding to it.
+            Assert.Equal("200", ConvertSquareWithHole(12));
+            Assert.Equal(lines, Output());
         }
 
         [Fact]
