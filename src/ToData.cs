@@ -648,11 +648,11 @@ namespace ToDataDll
                           fs_byte[index + 4],
                         };
                     index = index + 4;
-                    // This local hides the Layers property inside the loop. Index 0 is the Z
-                    // float, and indexes 1-3 are integer counts: boundaries, first boundary's
-                    // vertices, and gaps. A layer with no boundaries has only its boundary count.
-                    float[] Layers = new float[4];
-                    Layers[0] = DataConvert.ToFloat(FloatByte);
+                    // Index 0 is the Z float, and indexes 1-3 are integer counts: boundaries,
+                    // first boundary's vertices, and gaps. A layer with no boundaries has only its
+                    // boundary count.
+                    float[] LayerHeader = new float[4];
+                    LayerHeader[0] = DataConvert.ToFloat(FloatByte);
                     for (int j = 1; j < 4; j++)
                     {
                         FloatByte = new byte[]  {
@@ -662,9 +662,9 @@ namespace ToDataDll
                           fs_byte[index + 4]
                         };
                         float value = DataConvert.ToInt(FloatByte);
-                        Layers[j] = value;
+                        LayerHeader[j] = value;
                         index = index + 4;
-                        if (Layers[1] == 0)
+                        if (LayerHeader[1] == 0)
                             break;
                     }
                     i = index;
@@ -704,9 +704,9 @@ namespace ToDataDll
                     }
                     // This row is added for every layer, including layers after the last full
                     // batch, so the trailing count includes them.
-                    ContourSize.Rows.Add(new object[] { ToData.Layer, Layers[0].ToString(), Layers[1].ToString(), Layers[2].ToString(), Layers[3].ToString() });
-                    FB1 = (int)Layers[1];
-                    FB2 = (int)Layers[2];
+                    ContourSize.Rows.Add(new object[] { ToData.Layer, LayerHeader[0].ToString(), LayerHeader[1].ToString(), LayerHeader[2].ToString(), LayerHeader[3].ToString() });
+                    FB1 = (int)LayerHeader[1];
+                    FB2 = (int)LayerHeader[2];
                     // NoV and MultipleCounts are computed and not read afterwards.
                     string NoV = fs_byte[index + 1].ToString();
                     int MultipleCounts = 0;//多個連續數量
@@ -754,7 +754,7 @@ namespace ToDataDll
                                 Y = (float)((Math.Round(DataConvert.ToFloat(FloatByte) * 20, 4)) + ypositive);
                                 // The "r" format keeps the float round-trippable, so the task
                                 // parses back the same value.
-                                ContourList1.Rows.Add(new object[] { ToData.Layer, Layers[0].ToString(), FBB.ToString(), X.ToString("r"), Y.ToString("r"), (j + 1).ToString() });
+                                ContourList1.Rows.Add(new object[] { ToData.Layer, LayerHeader[0].ToString(), FBB.ToString(), X.ToString("r"), Y.ToString("r"), (j + 1).ToString() });
                                 // The strict comparison keeps the first vertex when several share
                                 // the largest X. XYMax starts at 0, so it only records a vertex
                                 // with X above 0 after the offset.
@@ -826,7 +826,7 @@ namespace ToDataDll
                                     fs_byte[index + 8]
                                 };
                                 Y = (float)((Math.Round(DataConvert.ToFloat(FloatByte) * 20, 4)) + ypositive);
-                                ContourList2.Rows.Add(new object[] { ToData.Layer, Layers[0].ToString(), FBB.ToString(), X.ToString("r"), Y.ToString("r"), (j + 1).ToString() });
+                                ContourList2.Rows.Add(new object[] { ToData.Layer, LayerHeader[0].ToString(), FBB.ToString(), X.ToString("r"), Y.ToString("r"), (j + 1).ToString() });
                                 if (X > XYMax)
                                 {
                                     XYMax = X;
@@ -888,7 +888,7 @@ namespace ToDataDll
                                     fs_byte[index + 8]
                                 };
                                 Y = (float)((Math.Round(DataConvert.ToFloat(FloatByte) * 20, 4)) + ypositive);
-                                ContourList3.Rows.Add(new object[] { ToData.Layer, Layers[0].ToString(), FBB.ToString(), X.ToString("r"), Y.ToString("r"), (j + 1).ToString() });
+                                ContourList3.Rows.Add(new object[] { ToData.Layer, LayerHeader[0].ToString(), FBB.ToString(), X.ToString("r"), Y.ToString("r"), (j + 1).ToString() });
                                 if (X > XYMax)
                                 {
                                     XYMax = X;
@@ -950,7 +950,7 @@ namespace ToDataDll
                                     fs_byte[index + 8]
                                 };
                                 Y = (float)((Math.Round(DataConvert.ToFloat(FloatByte) * 20, 4)) + ypositive);
-                                ContourList4.Rows.Add(new object[] { ToData.Layer, Layers[0].ToString(), FBB.ToString(), X.ToString("r"), Y.ToString("r"), (j + 1).ToString() });
+                                ContourList4.Rows.Add(new object[] { ToData.Layer, LayerHeader[0].ToString(), FBB.ToString(), X.ToString("r"), Y.ToString("r"), (j + 1).ToString() });
                                 if (X > XYMax)
                                 {
                                     XYMax = X;
@@ -1012,7 +1012,7 @@ namespace ToDataDll
                                     fs_byte[index + 8]
                                 };
                                 Y = (float)((Math.Round(DataConvert.ToFloat(FloatByte) * 20, 4)) + ypositive);
-                                ContourList5.Rows.Add(new object[] { ToData.Layer, Layers[0].ToString(), FBB.ToString(), X.ToString("r"), Y.ToString("r"), (j + 1).ToString() });
+                                ContourList5.Rows.Add(new object[] { ToData.Layer, LayerHeader[0].ToString(), FBB.ToString(), X.ToString("r"), Y.ToString("r"), (j + 1).ToString() });
                                 if (X > XYMax)
                                 {
                                     XYMax = X;
@@ -1074,7 +1074,7 @@ namespace ToDataDll
                                     fs_byte[index + 8]
                                 };
                                 Y = (float)((Math.Round(DataConvert.ToFloat(FloatByte) * 20, 4)) + ypositive);
-                                ContourList6.Rows.Add(new object[] { ToData.Layer, Layers[0].ToString(), FBB.ToString(), X.ToString("r"), Y.ToString("r"), (j + 1).ToString() });
+                                ContourList6.Rows.Add(new object[] { ToData.Layer, LayerHeader[0].ToString(), FBB.ToString(), X.ToString("r"), Y.ToString("r"), (j + 1).ToString() });
                                 if (X > XYMax)
                                 {
                                     XYMax = X;
@@ -1136,7 +1136,7 @@ namespace ToDataDll
                                     fs_byte[index + 8]
                                 };
                                 Y = (float)((Math.Round(DataConvert.ToFloat(FloatByte) * 20, 4)) + ypositive);
-                                ContourList7.Rows.Add(new object[] { ToData.Layer, Layers[0].ToString(), FBB.ToString(), X.ToString("r"), Y.ToString("r"), (j + 1).ToString() });
+                                ContourList7.Rows.Add(new object[] { ToData.Layer, LayerHeader[0].ToString(), FBB.ToString(), X.ToString("r"), Y.ToString("r"), (j + 1).ToString() });
                                 if (X > XYMax)
                                 {
                                     XYMax = X;
@@ -1198,7 +1198,7 @@ namespace ToDataDll
                                     fs_byte[index + 8]
                                 };
                                 Y = (float)((Math.Round(DataConvert.ToFloat(FloatByte) * 20, 4)) + ypositive);
-                                ContourList8.Rows.Add(new object[] { ToData.Layer, Layers[0].ToString(), FBB.ToString(), X.ToString("r"), Y.ToString("r"), (j + 1).ToString() });
+                                ContourList8.Rows.Add(new object[] { ToData.Layer, LayerHeader[0].ToString(), FBB.ToString(), X.ToString("r"), Y.ToString("r"), (j + 1).ToString() });
                                 if (X > XYMax)
                                 {
                                     XYMax = X;
@@ -1260,7 +1260,7 @@ namespace ToDataDll
                                     fs_byte[index + 8]
                                 };
                                 Y = (float)((Math.Round(DataConvert.ToFloat(FloatByte) * 20, 4)) + ypositive);
-                                ContourList9.Rows.Add(new object[] { ToData.Layer, Layers[0].ToString(), FBB.ToString(), X.ToString("r"), Y.ToString("r"), (j + 1).ToString() });
+                                ContourList9.Rows.Add(new object[] { ToData.Layer, LayerHeader[0].ToString(), FBB.ToString(), X.ToString("r"), Y.ToString("r"), (j + 1).ToString() });
                                 if (X > XYMax)
                                 {
                                     XYMax = X;
@@ -1322,7 +1322,7 @@ namespace ToDataDll
                                     fs_byte[index + 8]
                                 };
                                 Y = (float)((Math.Round(DataConvert.ToFloat(FloatByte) * 20, 4)) + ypositive);
-                                ContourList10.Rows.Add(new object[] { ToData.Layer, Layers[0].ToString(), FBB.ToString(), X.ToString("r"), Y.ToString("r"), (j + 1).ToString() });
+                                ContourList10.Rows.Add(new object[] { ToData.Layer, LayerHeader[0].ToString(), FBB.ToString(), X.ToString("r"), Y.ToString("r"), (j + 1).ToString() });
                                 if (X > XYMax)
                                 {
                                     XYMax = X;
