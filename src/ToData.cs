@@ -491,8 +491,8 @@ namespace ToDataDll
                 ypmin = ypositive + ypmin;
                 ypmax = ypositive + ypmax;
                 byte[] FloatByte;
-                int FB1 = 0;
-                int FB2 = 0;
+                int BoundaryCount = 0;
+                int VertexCount = 0;
                 float[] LayerValue = new float[4];
                 // This reads four 4-byte values after the count byte at index. They are stored in
                 // SampleT as Z, thickness, line width, and a reserved value.
@@ -630,9 +630,9 @@ namespace ToDataDll
                 // The header line is written before any layer. Its second field is thickness in
                 // micrometres from SampleT.
                 StreamWriter.WriteLine("CaltaFen," + SampleT.Rows[0][2].ToString() + ",4000," + ylen + ",2,019,0,FA");
-                // FBB is a running vertex number across all layers. It is never reset, so Order
-                // values keep increasing from bucket to bucket.
-                int FBB = 0;
+                // VertexOrder is a running vertex number across all layers. It is never reset, so
+                // Order values keep increasing from bucket to bucket.
+                int VertexOrder = 0;
                 int ContourListIndex = 0;
                 DataThread DT = new DataThread();
                 // The loop variable is overwritten with index after each layer's counts and while
@@ -705,8 +705,8 @@ namespace ToDataDll
                     // This row is added for every layer, including layers after the last full
                     // batch, so the trailing count includes them.
                     ContourSize.Rows.Add(new object[] { ToData.Layer, LayerHeader[0].ToString(), LayerHeader[1].ToString(), LayerHeader[2].ToString(), LayerHeader[3].ToString() });
-                    FB1 = (int)LayerHeader[1];
-                    FB2 = (int)LayerHeader[2];
+                    BoundaryCount = (int)LayerHeader[1];
+                    VertexCount = (int)LayerHeader[2];
                     // NoV and MultipleCounts are computed and not read afterwards.
                     string NoV = fs_byte[index + 1].ToString();
                     int MultipleCounts = 0;//多個連續數量
@@ -716,11 +716,10 @@ namespace ToDataDll
                     //目前只有10輪
                     if (ToData.Layer % 10 == 1)
                     {
-                        // FB1 is the boundary count. A layer with 0 boundaries adds no rows and
-                        // reads no vertices.
-                        for (int j = 0; j < FB1; j++)
+                        // A layer with 0 boundaries adds no rows and reads no vertices.
+                        for (int j = 0; j < BoundaryCount; j++)
                         {
-                            int FC1 = 0;
+                            int VertexIndex = 0;
                             float X = 0;
                             float Y = 0;
                             int XYMaxIndex = 0;
@@ -731,8 +730,8 @@ namespace ToDataDll
                             // then Start 4 with End 6. End is inclusive.
                             ContourIndex = ContourIndex + ContourListIndex;
                             ContourListIndex = 0;
-                            FC1 = 0;
-                            for (; FC1 < FB2; FC1++)
+                            VertexIndex = 0;
+                            for (; VertexIndex < VertexCount; VertexIndex++)
                             {
                                 FloatByte = new byte[] {
                                              fs_byte[index + 1],
@@ -754,7 +753,7 @@ namespace ToDataDll
                                 Y = (float)((Math.Round(DataConvert.ToFloat(FloatByte) * 20, 4)) + ypositive);
                                 // The "r" format keeps the float round-trippable, so the task
                                 // parses back the same value.
-                                ContourList1.Rows.Add(new object[] { ToData.Layer, LayerHeader[0].ToString(), FBB.ToString(), X.ToString("r"), Y.ToString("r"), (j + 1).ToString() });
+                                ContourList1.Rows.Add(new object[] { ToData.Layer, LayerHeader[0].ToString(), VertexOrder.ToString(), X.ToString("r"), Y.ToString("r"), (j + 1).ToString() });
                                 // The strict comparison keeps the first vertex when several share
                                 // the largest X. XYMax starts at 0, so it only records a vertex
                                 // with X above 0 after the offset.
@@ -767,20 +766,20 @@ namespace ToDataDll
                                 // A Contour row is added only on a boundary's last vertex. A
                                 // boundary with 0 vertices adds none, yet still shifts nothing,
                                 // because ContourListIndex stays 0.
-                                if (FC1 == FB2 - 1)
+                                if (VertexIndex == VertexCount - 1)
                                 {
                                     Contour1.Rows.Add(new object[] { (j + 1).ToString(), ContourIndex.ToString(), (ContourIndex + ContourListIndex).ToString(), XYMaxIndex.ToString(), XYMax, YMax });
                                 }
                                 index = index + 8;
                                 i = index;
                                 ContourListIndex++;
-                                FBB++;
+                                VertexOrder++;
                             }
 
                             // Between boundaries, a 4-byte vertex count for the next boundary is
                             // read. The next 4 bytes are skipped, so 8 bytes are consumed in
                             // total. No count is read after the last boundary.
-                            if (j + 1 < FB1)
+                            if (j + 1 < BoundaryCount)
                             {
                                 FloatByte = new byte[]
                                 {
@@ -789,8 +788,8 @@ namespace ToDataDll
                                     fs_byte[index + 3],
                                     fs_byte[index + 4]
                                 };
-                                MultipleCounts = MultipleCounts + FB2;
-                                FB2 = DataConvert.ToInt(FloatByte);//下一個陣列數量
+                                MultipleCounts = MultipleCounts + VertexCount;
+                                VertexCount = DataConvert.ToInt(FloatByte);//下一個陣列數量
                                 index = index + 8;
                                 i = index;
                             }
@@ -798,9 +797,9 @@ namespace ToDataDll
                     }
                     if (ToData.Layer % 10 == 2)
                     {
-                        for (int j = 0; j < FB1; j++)
+                        for (int j = 0; j < BoundaryCount; j++)
                         {
-                            int FC1 = 0;
+                            int VertexIndex = 0;
                             float X = 0;
                             float Y = 0;
                             int XYMaxIndex = 0;
@@ -808,8 +807,8 @@ namespace ToDataDll
                             float YMax = 0;
                             ContourIndex = ContourIndex + ContourListIndex;
                             ContourListIndex = 0;
-                            FC1 = 0;
-                            for (; FC1 < FB2; FC1++)
+                            VertexIndex = 0;
+                            for (; VertexIndex < VertexCount; VertexIndex++)
                             {
                                 FloatByte = new byte[] {
                                              fs_byte[index + 1],
@@ -826,23 +825,23 @@ namespace ToDataDll
                                     fs_byte[index + 8]
                                 };
                                 Y = (float)((Math.Round(DataConvert.ToFloat(FloatByte) * 20, 4)) + ypositive);
-                                ContourList2.Rows.Add(new object[] { ToData.Layer, LayerHeader[0].ToString(), FBB.ToString(), X.ToString("r"), Y.ToString("r"), (j + 1).ToString() });
+                                ContourList2.Rows.Add(new object[] { ToData.Layer, LayerHeader[0].ToString(), VertexOrder.ToString(), X.ToString("r"), Y.ToString("r"), (j + 1).ToString() });
                                 if (X > XYMax)
                                 {
                                     XYMax = X;
                                     YMax = Y;
                                     XYMaxIndex = ContourListIndex;
                                 }
-                                if (FC1 == FB2 - 1)
+                                if (VertexIndex == VertexCount - 1)
                                 {
                                     Contour2.Rows.Add(new object[] { (j + 1).ToString(), ContourIndex.ToString(), (ContourIndex + ContourListIndex).ToString(), XYMaxIndex.ToString(), XYMax, YMax });
                                 }
                                 index = index + 8;
                                 i = index;
                                 ContourListIndex++;
-                                FBB++;
+                                VertexOrder++;
                             }
-                            if (j + 1 < FB1)
+                            if (j + 1 < BoundaryCount)
                             {
                                 FloatByte = new byte[]
                                 {
@@ -851,8 +850,8 @@ namespace ToDataDll
                                     fs_byte[index + 3],
                                     fs_byte[index + 4]
                                 };
-                                MultipleCounts = MultipleCounts + FB2;
-                                FB2 = DataConvert.ToInt(FloatByte);//下一個陣列數量
+                                MultipleCounts = MultipleCounts + VertexCount;
+                                VertexCount = DataConvert.ToInt(FloatByte);//下一個陣列數量
                                 index = index + 8;
                                 i = index;
                             }
@@ -860,9 +859,9 @@ namespace ToDataDll
                     }
                     if (ToData.Layer % 10 == 3)
                     {
-                        for (int j = 0; j < FB1; j++)
+                        for (int j = 0; j < BoundaryCount; j++)
                         {
-                            int FC1 = 0;
+                            int VertexIndex = 0;
                             float X = 0;
                             float Y = 0;
                             int XYMaxIndex = 0;
@@ -870,8 +869,8 @@ namespace ToDataDll
                             float YMax = 0;
                             ContourIndex = ContourIndex + ContourListIndex;
                             ContourListIndex = 0;
-                            FC1 = 0;
-                            for (; FC1 < FB2; FC1++)
+                            VertexIndex = 0;
+                            for (; VertexIndex < VertexCount; VertexIndex++)
                             {
                                 FloatByte = new byte[] {
                                              fs_byte[index + 1],
@@ -888,23 +887,23 @@ namespace ToDataDll
                                     fs_byte[index + 8]
                                 };
                                 Y = (float)((Math.Round(DataConvert.ToFloat(FloatByte) * 20, 4)) + ypositive);
-                                ContourList3.Rows.Add(new object[] { ToData.Layer, LayerHeader[0].ToString(), FBB.ToString(), X.ToString("r"), Y.ToString("r"), (j + 1).ToString() });
+                                ContourList3.Rows.Add(new object[] { ToData.Layer, LayerHeader[0].ToString(), VertexOrder.ToString(), X.ToString("r"), Y.ToString("r"), (j + 1).ToString() });
                                 if (X > XYMax)
                                 {
                                     XYMax = X;
                                     YMax = Y;
                                     XYMaxIndex = ContourListIndex;
                                 }
-                                if (FC1 == FB2 - 1)
+                                if (VertexIndex == VertexCount - 1)
                                 {
                                     Contour3.Rows.Add(new object[] { (j + 1).ToString(), ContourIndex.ToString(), (ContourIndex + ContourListIndex).ToString(), XYMaxIndex.ToString(), XYMax, YMax });
                                 }
                                 index = index + 8;
                                 i = index;
                                 ContourListIndex++;
-                                FBB++;
+                                VertexOrder++;
                             }
-                            if (j + 1 < FB1)
+                            if (j + 1 < BoundaryCount)
                             {
                                 FloatByte = new byte[]
                                 {
@@ -913,8 +912,8 @@ namespace ToDataDll
                                     fs_byte[index + 3],
                                     fs_byte[index + 4]
                                 };
-                                MultipleCounts = MultipleCounts + FB2;
-                                FB2 = DataConvert.ToInt(FloatByte);//下一個陣列數量
+                                MultipleCounts = MultipleCounts + VertexCount;
+                                VertexCount = DataConvert.ToInt(FloatByte);//下一個陣列數量
                                 index = index + 8;
                                 i = index;
                             }
@@ -922,9 +921,9 @@ namespace ToDataDll
                     }
                     if (ToData.Layer % 10 == 4)
                     {
-                        for (int j = 0; j < FB1; j++)
+                        for (int j = 0; j < BoundaryCount; j++)
                         {
-                            int FC1 = 0;
+                            int VertexIndex = 0;
                             float X = 0;
                             float Y = 0;
                             int XYMaxIndex = 0;
@@ -932,8 +931,8 @@ namespace ToDataDll
                             float YMax = 0;
                             ContourIndex = ContourIndex + ContourListIndex;
                             ContourListIndex = 0;
-                            FC1 = 0;
-                            for (; FC1 < FB2; FC1++)
+                            VertexIndex = 0;
+                            for (; VertexIndex < VertexCount; VertexIndex++)
                             {
                                 FloatByte = new byte[] {
                                              fs_byte[index + 1],
@@ -950,23 +949,23 @@ namespace ToDataDll
                                     fs_byte[index + 8]
                                 };
                                 Y = (float)((Math.Round(DataConvert.ToFloat(FloatByte) * 20, 4)) + ypositive);
-                                ContourList4.Rows.Add(new object[] { ToData.Layer, LayerHeader[0].ToString(), FBB.ToString(), X.ToString("r"), Y.ToString("r"), (j + 1).ToString() });
+                                ContourList4.Rows.Add(new object[] { ToData.Layer, LayerHeader[0].ToString(), VertexOrder.ToString(), X.ToString("r"), Y.ToString("r"), (j + 1).ToString() });
                                 if (X > XYMax)
                                 {
                                     XYMax = X;
                                     YMax = Y;
                                     XYMaxIndex = ContourListIndex;
                                 }
-                                if (FC1 == FB2 - 1)
+                                if (VertexIndex == VertexCount - 1)
                                 {
                                     Contour4.Rows.Add(new object[] { (j + 1).ToString(), ContourIndex.ToString(), (ContourIndex + ContourListIndex).ToString(), XYMaxIndex.ToString(), XYMax, YMax });
                                 }
                                 index = index + 8;
                                 i = index;
                                 ContourListIndex++;
-                                FBB++;
+                                VertexOrder++;
                             }
-                            if (j + 1 < FB1)
+                            if (j + 1 < BoundaryCount)
                             {
                                 FloatByte = new byte[]
                                 {
@@ -975,8 +974,8 @@ namespace ToDataDll
                                     fs_byte[index + 3],
                                     fs_byte[index + 4]
                                 };
-                                MultipleCounts = MultipleCounts + FB2;
-                                FB2 = DataConvert.ToInt(FloatByte);//下一個陣列數量
+                                MultipleCounts = MultipleCounts + VertexCount;
+                                VertexCount = DataConvert.ToInt(FloatByte);//下一個陣列數量
                                 index = index + 8;
                                 i = index;
                             }
@@ -984,9 +983,9 @@ namespace ToDataDll
                     }
                     if (ToData.Layer % 10 == 5)
                     {
-                        for (int j = 0; j < FB1; j++)
+                        for (int j = 0; j < BoundaryCount; j++)
                         {
-                            int FC1 = 0;
+                            int VertexIndex = 0;
                             float X = 0;
                             float Y = 0;
                             int XYMaxIndex = 0;
@@ -994,8 +993,8 @@ namespace ToDataDll
                             float YMax = 0;
                             ContourIndex = ContourIndex + ContourListIndex;
                             ContourListIndex = 0;
-                            FC1 = 0;
-                            for (; FC1 < FB2; FC1++)
+                            VertexIndex = 0;
+                            for (; VertexIndex < VertexCount; VertexIndex++)
                             {
                                 FloatByte = new byte[] {
                                              fs_byte[index + 1],
@@ -1012,23 +1011,23 @@ namespace ToDataDll
                                     fs_byte[index + 8]
                                 };
                                 Y = (float)((Math.Round(DataConvert.ToFloat(FloatByte) * 20, 4)) + ypositive);
-                                ContourList5.Rows.Add(new object[] { ToData.Layer, LayerHeader[0].ToString(), FBB.ToString(), X.ToString("r"), Y.ToString("r"), (j + 1).ToString() });
+                                ContourList5.Rows.Add(new object[] { ToData.Layer, LayerHeader[0].ToString(), VertexOrder.ToString(), X.ToString("r"), Y.ToString("r"), (j + 1).ToString() });
                                 if (X > XYMax)
                                 {
                                     XYMax = X;
                                     YMax = Y;
                                     XYMaxIndex = ContourListIndex;
                                 }
-                                if (FC1 == FB2 - 1)
+                                if (VertexIndex == VertexCount - 1)
                                 {
                                     Contour5.Rows.Add(new object[] { (j + 1).ToString(), ContourIndex.ToString(), (ContourIndex + ContourListIndex).ToString(), XYMaxIndex.ToString(), XYMax, YMax });
                                 }
                                 index = index + 8;
                                 i = index;
                                 ContourListIndex++;
-                                FBB++;
+                                VertexOrder++;
                             }
-                            if (j + 1 < FB1)
+                            if (j + 1 < BoundaryCount)
                             {
                                 FloatByte = new byte[]
                                 {
@@ -1037,8 +1036,8 @@ namespace ToDataDll
                                     fs_byte[index + 3],
                                     fs_byte[index + 4]
                                 };
-                                MultipleCounts = MultipleCounts + FB2;
-                                FB2 = DataConvert.ToInt(FloatByte);//下一個陣列數量
+                                MultipleCounts = MultipleCounts + VertexCount;
+                                VertexCount = DataConvert.ToInt(FloatByte);//下一個陣列數量
                                 index = index + 8;
                                 i = index;
                             }
@@ -1046,9 +1045,9 @@ namespace ToDataDll
                     }
                     if (ToData.Layer % 10 == 6)
                     {
-                        for (int j = 0; j < FB1; j++)
+                        for (int j = 0; j < BoundaryCount; j++)
                         {
-                            int FC1 = 0;
+                            int VertexIndex = 0;
                             float X = 0;
                             float Y = 0;
                             int XYMaxIndex = 0;
@@ -1056,8 +1055,8 @@ namespace ToDataDll
                             float YMax = 0;
                             ContourIndex = ContourIndex + ContourListIndex;
                             ContourListIndex = 0;
-                            FC1 = 0;
-                            for (; FC1 < FB2; FC1++)
+                            VertexIndex = 0;
+                            for (; VertexIndex < VertexCount; VertexIndex++)
                             {
                                 FloatByte = new byte[] {
                                              fs_byte[index + 1],
@@ -1074,23 +1073,23 @@ namespace ToDataDll
                                     fs_byte[index + 8]
                                 };
                                 Y = (float)((Math.Round(DataConvert.ToFloat(FloatByte) * 20, 4)) + ypositive);
-                                ContourList6.Rows.Add(new object[] { ToData.Layer, LayerHeader[0].ToString(), FBB.ToString(), X.ToString("r"), Y.ToString("r"), (j + 1).ToString() });
+                                ContourList6.Rows.Add(new object[] { ToData.Layer, LayerHeader[0].ToString(), VertexOrder.ToString(), X.ToString("r"), Y.ToString("r"), (j + 1).ToString() });
                                 if (X > XYMax)
                                 {
                                     XYMax = X;
                                     YMax = Y;
                                     XYMaxIndex = ContourListIndex;
                                 }
-                                if (FC1 == FB2 - 1)
+                                if (VertexIndex == VertexCount - 1)
                                 {
                                     Contour6.Rows.Add(new object[] { (j + 1).ToString(), ContourIndex.ToString(), (ContourIndex + ContourListIndex).ToString(), XYMaxIndex.ToString(), XYMax, YMax });
                                 }
                                 index = index + 8;
                                 i = index;
                                 ContourListIndex++;
-                                FBB++;
+                                VertexOrder++;
                             }
-                            if (j + 1 < FB1)
+                            if (j + 1 < BoundaryCount)
                             {
                                 FloatByte = new byte[]
                                 {
@@ -1099,8 +1098,8 @@ namespace ToDataDll
                                     fs_byte[index + 3],
                                     fs_byte[index + 4]
                                 };
-                                MultipleCounts = MultipleCounts + FB2;
-                                FB2 = DataConvert.ToInt(FloatByte);//下一個陣列數量
+                                MultipleCounts = MultipleCounts + VertexCount;
+                                VertexCount = DataConvert.ToInt(FloatByte);//下一個陣列數量
                                 index = index + 8;
                                 i = index;
                             }
@@ -1108,9 +1107,9 @@ namespace ToDataDll
                     }
                     if (ToData.Layer % 10 == 7)
                     {
-                        for (int j = 0; j < FB1; j++)
+                        for (int j = 0; j < BoundaryCount; j++)
                         {
-                            int FC1 = 0;
+                            int VertexIndex = 0;
                             float X = 0;
                             float Y = 0;
                             int XYMaxIndex = 0;
@@ -1118,8 +1117,8 @@ namespace ToDataDll
                             float YMax = 0;
                             ContourIndex = ContourIndex + ContourListIndex;
                             ContourListIndex = 0;
-                            FC1 = 0;
-                            for (; FC1 < FB2; FC1++)
+                            VertexIndex = 0;
+                            for (; VertexIndex < VertexCount; VertexIndex++)
                             {
                                 FloatByte = new byte[] {
                                              fs_byte[index + 1],
@@ -1136,23 +1135,23 @@ namespace ToDataDll
                                     fs_byte[index + 8]
                                 };
                                 Y = (float)((Math.Round(DataConvert.ToFloat(FloatByte) * 20, 4)) + ypositive);
-                                ContourList7.Rows.Add(new object[] { ToData.Layer, LayerHeader[0].ToString(), FBB.ToString(), X.ToString("r"), Y.ToString("r"), (j + 1).ToString() });
+                                ContourList7.Rows.Add(new object[] { ToData.Layer, LayerHeader[0].ToString(), VertexOrder.ToString(), X.ToString("r"), Y.ToString("r"), (j + 1).ToString() });
                                 if (X > XYMax)
                                 {
                                     XYMax = X;
                                     YMax = Y;
                                     XYMaxIndex = ContourListIndex;
                                 }
-                                if (FC1 == FB2 - 1)
+                                if (VertexIndex == VertexCount - 1)
                                 {
                                     Contour7.Rows.Add(new object[] { (j + 1).ToString(), ContourIndex.ToString(), (ContourIndex + ContourListIndex).ToString(), XYMaxIndex.ToString(), XYMax, YMax });
                                 }
                                 index = index + 8;
                                 i = index;
                                 ContourListIndex++;
-                                FBB++;
+                                VertexOrder++;
                             }
-                            if (j + 1 < FB1)
+                            if (j + 1 < BoundaryCount)
                             {
                                 FloatByte = new byte[]
                                 {
@@ -1161,8 +1160,8 @@ namespace ToDataDll
                                     fs_byte[index + 3],
                                     fs_byte[index + 4]
                                 };
-                                MultipleCounts = MultipleCounts + FB2;
-                                FB2 = DataConvert.ToInt(FloatByte);//下一個陣列數量
+                                MultipleCounts = MultipleCounts + VertexCount;
+                                VertexCount = DataConvert.ToInt(FloatByte);//下一個陣列數量
                                 index = index + 8;
                                 i = index;
                             }
@@ -1170,9 +1169,9 @@ namespace ToDataDll
                     }
                     if (ToData.Layer % 10 == 8)
                     {
-                        for (int j = 0; j < FB1; j++)
+                        for (int j = 0; j < BoundaryCount; j++)
                         {
-                            int FC1 = 0;
+                            int VertexIndex = 0;
                             float X = 0;
                             float Y = 0;
                             int XYMaxIndex = 0;
@@ -1180,8 +1179,8 @@ namespace ToDataDll
                             float YMax = 0;
                             ContourIndex = ContourIndex + ContourListIndex;
                             ContourListIndex = 0;
-                            FC1 = 0;
-                            for (; FC1 < FB2; FC1++)
+                            VertexIndex = 0;
+                            for (; VertexIndex < VertexCount; VertexIndex++)
                             {
                                 FloatByte = new byte[] {
                                              fs_byte[index + 1],
@@ -1198,23 +1197,23 @@ namespace ToDataDll
                                     fs_byte[index + 8]
                                 };
                                 Y = (float)((Math.Round(DataConvert.ToFloat(FloatByte) * 20, 4)) + ypositive);
-                                ContourList8.Rows.Add(new object[] { ToData.Layer, LayerHeader[0].ToString(), FBB.ToString(), X.ToString("r"), Y.ToString("r"), (j + 1).ToString() });
+                                ContourList8.Rows.Add(new object[] { ToData.Layer, LayerHeader[0].ToString(), VertexOrder.ToString(), X.ToString("r"), Y.ToString("r"), (j + 1).ToString() });
                                 if (X > XYMax)
                                 {
                                     XYMax = X;
                                     YMax = Y;
                                     XYMaxIndex = ContourListIndex;
                                 }
-                                if (FC1 == FB2 - 1)
+                                if (VertexIndex == VertexCount - 1)
                                 {
                                     Contour8.Rows.Add(new object[] { (j + 1).ToString(), ContourIndex.ToString(), (ContourIndex + ContourListIndex).ToString(), XYMaxIndex.ToString(), XYMax, YMax });
                                 }
                                 index = index + 8;
                                 i = index;
                                 ContourListIndex++;
-                                FBB++;
+                                VertexOrder++;
                             }
-                            if (j + 1 < FB1)
+                            if (j + 1 < BoundaryCount)
                             {
                                 FloatByte = new byte[]
                                 {
@@ -1223,8 +1222,8 @@ namespace ToDataDll
                                     fs_byte[index + 3],
                                     fs_byte[index + 4]
                                 };
-                                MultipleCounts = MultipleCounts + FB2;
-                                FB2 = DataConvert.ToInt(FloatByte);//下一個陣列數量
+                                MultipleCounts = MultipleCounts + VertexCount;
+                                VertexCount = DataConvert.ToInt(FloatByte);//下一個陣列數量
                                 index = index + 8;
                                 i = index;
                             }
@@ -1232,9 +1231,9 @@ namespace ToDataDll
                     }
                     if (ToData.Layer % 10 == 9)
                     {
-                        for (int j = 0; j < FB1; j++)
+                        for (int j = 0; j < BoundaryCount; j++)
                         {
-                            int FC1 = 0;
+                            int VertexIndex = 0;
                             float X = 0;
                             float Y = 0;
                             int XYMaxIndex = 0;
@@ -1242,8 +1241,8 @@ namespace ToDataDll
                             float YMax = 0;
                             ContourIndex = ContourIndex + ContourListIndex;
                             ContourListIndex = 0;
-                            FC1 = 0;
-                            for (; FC1 < FB2; FC1++)
+                            VertexIndex = 0;
+                            for (; VertexIndex < VertexCount; VertexIndex++)
                             {
                                 FloatByte = new byte[] {
                                              fs_byte[index + 1],
@@ -1260,23 +1259,23 @@ namespace ToDataDll
                                     fs_byte[index + 8]
                                 };
                                 Y = (float)((Math.Round(DataConvert.ToFloat(FloatByte) * 20, 4)) + ypositive);
-                                ContourList9.Rows.Add(new object[] { ToData.Layer, LayerHeader[0].ToString(), FBB.ToString(), X.ToString("r"), Y.ToString("r"), (j + 1).ToString() });
+                                ContourList9.Rows.Add(new object[] { ToData.Layer, LayerHeader[0].ToString(), VertexOrder.ToString(), X.ToString("r"), Y.ToString("r"), (j + 1).ToString() });
                                 if (X > XYMax)
                                 {
                                     XYMax = X;
                                     YMax = Y;
                                     XYMaxIndex = ContourListIndex;
                                 }
-                                if (FC1 == FB2 - 1)
+                                if (VertexIndex == VertexCount - 1)
                                 {
                                     Contour9.Rows.Add(new object[] { (j + 1).ToString(), ContourIndex.ToString(), (ContourIndex + ContourListIndex).ToString(), XYMaxIndex.ToString(), XYMax, YMax });
                                 }
                                 index = index + 8;
                                 i = index;
                                 ContourListIndex++;
-                                FBB++;
+                                VertexOrder++;
                             }
-                            if (j + 1 < FB1)
+                            if (j + 1 < BoundaryCount)
                             {
                                 FloatByte = new byte[]
                                 {
@@ -1285,8 +1284,8 @@ namespace ToDataDll
                                     fs_byte[index + 3],
                                     fs_byte[index + 4]
                                 };
-                                MultipleCounts = MultipleCounts + FB2;
-                                FB2 = DataConvert.ToInt(FloatByte);//下一個陣列數量
+                                MultipleCounts = MultipleCounts + VertexCount;
+                                VertexCount = DataConvert.ToInt(FloatByte);//下一個陣列數量
                                 index = index + 8;
                                 i = index;
                             }
@@ -1294,9 +1293,9 @@ namespace ToDataDll
                     }
                     if (ToData.Layer % 10 == 0)
                     {
-                        for (int j = 0; j < FB1; j++)
+                        for (int j = 0; j < BoundaryCount; j++)
                         {
-                            int FC1 = 0;
+                            int VertexIndex = 0;
                             float X = 0;
                             float Y = 0;
                             int XYMaxIndex = 0;
@@ -1304,8 +1303,8 @@ namespace ToDataDll
                             float YMax = 0;
                             ContourIndex = ContourIndex + ContourListIndex;
                             ContourListIndex = 0;
-                            FC1 = 0;
-                            for (; FC1 < FB2; FC1++)
+                            VertexIndex = 0;
+                            for (; VertexIndex < VertexCount; VertexIndex++)
                             {
                                 FloatByte = new byte[] {
                                              fs_byte[index + 1],
@@ -1322,23 +1321,23 @@ namespace ToDataDll
                                     fs_byte[index + 8]
                                 };
                                 Y = (float)((Math.Round(DataConvert.ToFloat(FloatByte) * 20, 4)) + ypositive);
-                                ContourList10.Rows.Add(new object[] { ToData.Layer, LayerHeader[0].ToString(), FBB.ToString(), X.ToString("r"), Y.ToString("r"), (j + 1).ToString() });
+                                ContourList10.Rows.Add(new object[] { ToData.Layer, LayerHeader[0].ToString(), VertexOrder.ToString(), X.ToString("r"), Y.ToString("r"), (j + 1).ToString() });
                                 if (X > XYMax)
                                 {
                                     XYMax = X;
                                     YMax = Y;
                                     XYMaxIndex = ContourListIndex;
                                 }
-                                if (FC1 == FB2 - 1)
+                                if (VertexIndex == VertexCount - 1)
                                 {
                                     Contour10.Rows.Add(new object[] { (j + 1).ToString(), ContourIndex.ToString(), (ContourIndex + ContourListIndex).ToString(), XYMaxIndex.ToString(), XYMax, YMax });
                                 }
                                 index = index + 8;
                                 i = index;
                                 ContourListIndex++;
-                                FBB++;
+                                VertexOrder++;
                             }
-                            if (j + 1 < FB1)
+                            if (j + 1 < BoundaryCount)
                             {
                                 FloatByte = new byte[]
                                 {
@@ -1347,8 +1346,8 @@ namespace ToDataDll
                                     fs_byte[index + 3],
                                     fs_byte[index + 4]
                                 };
-                                MultipleCounts = MultipleCounts + FB2;
-                                FB2 = DataConvert.ToInt(FloatByte);//下一個陣列數量
+                                MultipleCounts = MultipleCounts + VertexCount;
+                                VertexCount = DataConvert.ToInt(FloatByte);//下一個陣列數量
                                 index = index + 8;
                                 i = index;
                             }
