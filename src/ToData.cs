@@ -1730,13 +1730,12 @@ namespace ToDataDll
         /// is written as its column values joined by commas. Both tables are cleared after they are
         /// written. The return value is always "0".
         /// </summary>
-        private static string WriteToFile(StreamWriter SW, int Total, DataTable PrintListS, DataTable PrintListB)
+        private static string WriteToFile(StreamWriter SW, int LayerNo, DataTable PrintListS, DataTable PrintListB)
         {
             string Err = "0";
             string WritStr = "";
-            // Total is the layer number that heads this block. The B section's rows follow the FB
-            // marker.
-            SW.WriteLine(Total);
+            // The layer number heads this block. The B section's rows follow the FB marker.
+            SW.WriteLine(LayerNo);
             for (int i = 0; i < PrintListS.Rows.Count; i++)
             {
                 WritStr = "";
