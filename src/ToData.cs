@@ -130,7 +130,7 @@ namespace ToDataDll
                 {
                     // The ratio is rounded to 4 places before scaling, so progress has at most 2
                     // decimals. For example, Layer 37 of Layers 120 gives 0.3083 × 100 = 30.83.
-                    per = Math.Round((decimal)Layer / (decimal)Layers, 4) * (decimal)100.00;
+                    per = Math.Round((decimal)Layer / Layers, 4) * 100;
                 }
                 catch
                 {
